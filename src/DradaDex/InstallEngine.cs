@@ -28,7 +28,7 @@ namespace DradaDex
             var path = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
             // The appended separator keeps a sibling like "C:\Root2" from passing as inside
             // "C:\Root".
-            if (!path.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Package path leaves destination");
+            if (!path.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Package path leaves destination");
             // Walks every existing ancestor up to the drive root, so a link anywhere above the
             // target is refused. Components not yet created are skipped.
             for (var cur = path; !string.IsNullOrEmpty(cur); cur = Path.GetDirectoryName(cur))
