@@ -39,7 +39,6 @@ class BetaSetup : Form
     }
     async Task Run()
     {
-        Func<string> work = null;
         string root;
         try { root = Path.GetFullPath(target.Text.Trim()); } catch (Exception ex) { MessageBox.Show(ex.Message); return; }
         // Same check as InstallEngine, done here to give a clearer message before the controls
@@ -49,15 +48,14 @@ class BetaSetup : Form
         busy = true; install.Enabled = false; target.Enabled = false;
         try
         {
-            work = delegate
+            // Install runs off the UI thread. The code after await resumes on the UI thread.
+            string backup = await Task.Run(delegate
             {
                 using (var payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
                     return InstallEngine.Install(payload, root, Path.Combine(root, "UnusedServerTools"),
                         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PelneNo", "InstallerBackups"),
                         true, false, delegate (string message) { BeginInvoke((Action)(() => status.Text = message)); });
-            };
-            // Install runs off the UI thread. The code after await resumes on the UI thread.
-            string backup = await Task.Run(work);
+            });
             status.Text = "Beta installation complete and verified.";
             MessageBox.Show("Installed into " + Path.Combine(root, "Server", "AdminRoot", "Testing") +
                 "\n\nRefresh Control Panel and reopen scoreboards. Select Beta (Testing) in Companion; restart Companion after changing environment.\n\nBackup: " + backup,
